@@ -29,9 +29,6 @@ namespace SPAuditCS
             }
         }
 
-        /// <summary>
-        /// Last error message of the auditing process is saved under following registry name
-        /// </summary>
         public static string RegistryLastErrorKey
         {
             get { return @"\LastErrorMsg"; }
@@ -138,7 +135,7 @@ namespace SPAuditCS
 
         public static string AuditServerSQLServerDBName
         {
-            get { return "strPassword"; }
+            get { return "strDBName"; }
         }
 
         public static string DefaultDateFormatForRegistry
@@ -212,7 +209,7 @@ namespace SPAuditCS
         {
             try
             {
-                Registry.SetValue(RegistryEditPath, RegistryLastErrorKey, errorMessage);
+                Registry.SetValue(RegistryEditPath, RegistryLastErrorValueName, errorMessage);
             }
             catch { }
         }

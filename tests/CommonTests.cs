@@ -26,7 +26,7 @@ namespace SPAuditCs.Tests
         {
             Common.SetLastError("Audit failed");
 
-            Assert.Equal("Audit failed", Registry.GetValue(Common.RegistryEditPath, Common.RegistryLastErrorKey, null));
+            Assert.Equal("Audit failed", Registry.GetValue(Common.RegistryEditPath, Common.RegistryLastErrorValueName, null));
         }
 
         [Fact]
