@@ -1,7 +1,6 @@
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.SharePoint.Client;
 using System;
-using System.Collections.Generic;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Security;
@@ -24,8 +23,7 @@ namespace SPAuditCS
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 string connectUri = @"https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0";
-                string Domain = domainname;
-                AuthenticationContext authContext = new AuthenticationContext("https://login.windows.net/" + Domain);
+                AuthenticationContext authContext = new AuthenticationContext("https://login.windows.net/" + domainname);
                 ClientCredential clientCredential = new ClientCredential(clientid, securekey);
                 var authenticationResult = authContext.AcquireTokenAsync("https://outlook.office365.com", clientCredential);
                 if (authenticationResult == null)
@@ -45,8 +43,6 @@ namespace SPAuditCS
                     var wsManConnectionInfo = new WSManConnectionInfo(connectionUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", credential);
                     wsManConnectionInfo.AuthenticationMechanism = AuthenticationMechanism.Basic;
                     wsManConnectionInfo.MaximumConnectionRedirectionCount = 40;
-                    var timeToRun = wsManConnectionInfo.OperationTimeout;
-                    var results = new List<PSObject>();
                     using (Runspace runSpace = RunspaceFactory.CreateRunspace(wsManConnectionInfo))
                     {
                         try
@@ -143,7 +139,6 @@ namespace SPAuditCS
                     var wsManConnectionInfo = new WSManConnectionInfo(connectionUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", credential);
                     wsManConnectionInfo.AuthenticationMechanism = AuthenticationMechanism.Basic;
                     wsManConnectionInfo.MaximumConnectionRedirectionCount = 40;
-                    var results = new List<PSObject>();
                     using (Runspace runSpace = RunspaceFactory.CreateRunspace(wsManConnectionInfo))
                     {
                         try

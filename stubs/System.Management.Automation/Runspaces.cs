@@ -37,8 +37,6 @@ namespace System.Management.Automation.Runspaces
         public AuthenticationMechanism AuthenticationMechanism { get; set; }
 
         public int MaximumConnectionRedirectionCount { get; set; }
-
-        public int OperationTimeout { get; set; }
     }
 
     public static class RunspaceFactory
