@@ -148,22 +148,18 @@ namespace SPAuditCS
         public static string DecryptString(string encryptedString)
         {
             var text = "";
-            var str1 = "";
+            var hexString = "";
             foreach (var ch in encryptedString.Reverse())
             {
-                str1 = str1 + ch;
+                hexString = hexString + ch;
             }
-            var length = str1.Length;
-            while (str1.Length != 0)
+            while (hexString.Length != 0)
             {
-                var str2 = str1.Substring(0, 2);
-                str1 = str1.Substring(2);
-                var int64 = Convert.ToInt64(str2, 16);
-                var ch = (char)int64;
-                var int32 = Convert.ToInt32(int64);
-                var num = int32 ^ 9000;
+                var hexPair = hexString.Substring(0, 2);
+                hexString = hexString.Substring(2);
+                var code = Convert.ToInt32(hexPair, 16) ^ 9000;
 
-                var bytes = new byte[] { (byte)num };
+                var bytes = new byte[] { (byte)code };
                 var unicode = Encoding.Convert(Encoding.Default, Encoding.Unicode, bytes);
                 text = text + Convert.ToChar(unicode[0]);
             }
@@ -172,25 +168,18 @@ namespace SPAuditCS
 
         public static string EncryptString(string plainString)
         {
-            var enstring = "";
-            var encstring = "";
-            foreach (var ch1 in plainString)
+            var encryptedString = "";
+            var hexString = "";
+            foreach (var ch in plainString)
             {
-                var int64 = Convert.ToInt64(ch1);
-                var num = int64 ^ 9000L;
-
-                var ch2 = (char)num;
-                var int32 = Convert.ToInt32(ch2);
-                var upper = int32.ToString("X").TrimStart("23".ToCharArray());
-                encstring += upper;
+                var code = Convert.ToInt64(ch) ^ 9000L;
+                hexString += code.ToString("X").TrimStart("23".ToCharArray());
             }
-            foreach (var ch in encstring.Reverse())
+            foreach (var ch in hexString.Reverse())
             {
-                enstring = enstring + ch;
+                encryptedString = encryptedString + ch;
             }
-            var unicode = Encoding.Unicode.GetBytes(enstring);
-            var bytes = Encoding.Convert(Encoding.Default, Encoding.Unicode, unicode);
-            return enstring;
+            return encryptedString;
         }
 
         #endregion CRYPTOSTUFF
